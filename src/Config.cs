@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Win32;
 
 namespace BradeZo
@@ -6,9 +7,11 @@ namespace BradeZo
     static class Config
     {
         /// <summary>
-        /// Base URL for the update query and download; Query and Download accept a trailing slash.
+        /// Base URL of the guard server, for the session and for the update query and download;
+        /// Query and Download accept a trailing slash. The BRADEZO_SERVER environment variable
+        /// points it elsewhere (e.g. a local test server).
         /// </summary>
-        public const string ServerUrl = "https://guard-server.example";   // sede
+        public static readonly string ServerUrl = Environment.GetEnvironmentVariable("BRADEZO_SERVER") ?? "https://guard-server.example";   // sede
         public const string DiscordInvite = "https://discord.gg/invite-placeholder";
 
         // Clave pública RSA (XML) para verificar actualizaciones firmadas.

@@ -126,7 +126,7 @@ namespace BradeZo
                 int wait = -1;
                 try
                 {
-                    var req = (HttpWebRequest)WebRequest.Create(BaseUrl.TrimEnd('/') + "/api/launcher/watch?token=" + Uri.EscapeDataString(q));
+                    var req = (HttpWebRequest)WebRequest.Create(Config.ServerUrl.TrimEnd('/') + "/api/launcher/watch?token=" + Uri.EscapeDataString(q));
                     req.Method = "GET"; req.UserAgent = "BradeZo/" + Version; req.Proxy = null; req.Timeout = 10000; req.ReadWriteTimeout = 45000; req.KeepAlive = true;
                     watchReq = req;
                     using (var res = (HttpWebResponse)req.GetResponse())
@@ -370,8 +370,8 @@ namespace BradeZo
                 var r = Post("/api/launcher/login", new Dictionary<string, object> { { "token", token } }, 8000);
                 var u = Str(r, "url");
                 // The login URL is opened only if the server says ok and the URL sits under
-                // BaseUrl; otherwise the server's error or a generic message is returned.
-                if (!(r.ContainsKey("ok") && (bool)r["ok"]) || !u.StartsWith(BaseUrl.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
+                // Config.ServerUrl; otherwise the server's error or a generic message is returned.
+                if (!(r.ContainsKey("ok") && (bool)r["ok"]) || !u.StartsWith(Config.ServerUrl.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
                     return Str(r, "error").Length > 0 ? Str(r, "error") : "El servidor no pudo iniciar la sesión.";
                 Process.Start("explorer.exe", "\"" + u + "\"");
                 // Login is treated as in progress for five minutes, which speeds up heartbeats and
@@ -426,7 +426,7 @@ namespace BradeZo
         {
             try
             {
-                var req = (HttpWebRequest)WebRequest.Create(BaseUrl.TrimEnd('/') + "/api/public");
+                var req = (HttpWebRequest)WebRequest.Create(Config.ServerUrl.TrimEnd('/') + "/api/public");
                 req.UserAgent = "BradeZo/" + Version; req.Proxy = null; req.Timeout = req.ReadWriteTimeout = 6000;
                 using (var res = (HttpWebResponse)req.GetResponse())
                 using (var rdr = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
@@ -449,12 +449,12 @@ namespace BradeZo
             string ua = "BradeZo/" + Version;
             try
             {
-                var u = Updater.Query(BaseUrl, Version, ua, 6000);
+                var u = Updater.Query(Config.ServerUrl, Version, ua, 6000);
                 if (u == null) return false;
                 string exe = Process.GetCurrentProcess().MainModule.FileName;
                 if (!quiet) SetState(GuardState.Starting, "Actualizando AJ Guard a " + u.Version + "…");
-                var bytes = Updater.Download(BaseUrl, u, ua, delegate(int pct) { if (!quiet) SetState(GuardState.Starting, "Descargando la actualización " + u.Version + " · " + pct + " %"); });
-                var staged = Updater.Stage(exe, bytes, u, UpdateKey);
+                var bytes = Updater.Download(Config.ServerUrl, u, ua, delegate(int pct) { if (!quiet) SetState(GuardState.Starting, "Descargando la actualización " + u.Version + " · " + pct + " %"); });
+                var staged = Updater.Stage(exe, bytes, u, Config.UpdateKey);
                 if (!quiet) SetState(GuardState.Starting, "Instalando la actualización…");
                 Updater.Swap(exe, staged);
                 try { Updater.Relaunch(exe); }
@@ -951,7 +951,7 @@ namespace BradeZo
 
         Dictionary<string, object> Post(string path, object body, int timeoutMs)
         {
-            var req = (HttpWebRequest)WebRequest.Create(BaseUrl.TrimEnd('/') + path);
+            var req = (HttpWebRequest)WebRequest.Create(Config.ServerUrl.TrimEnd('/') + path);
             req.Method = "POST"; req.ContentType = "application/json"; req.UserAgent = "BradeZo/" + Version;
             req.Timeout = req.ReadWriteTimeout = timeoutMs; req.Proxy = null;
             var data = Encoding.UTF8.GetBytes(json.Serialize(body));

@@ -10,6 +10,29 @@ namespace BradeZo
     /// </summary>
     public enum GuardState { Starting, Active, Reconnecting, Error, Banned }
 
+    /// <summary>
+    /// The player's account as the server reports it. A new instance is the logged-out default.
+    /// </summary>
+    public sealed class AuthInfo
+    {
+        public bool Required, Available;
+        public string State = "login", Message = "", Device = "", Role = "Ciudadano";
+        public string UserId = "", UserName = "", UserTag = "", AvatarUrl = "";
+        /// <summary>The server reports a linked user.</summary>
+        public bool LoggedIn { get { return UserId.Length > 0; } }
+        /// <summary>The account state lets the player connect.</summary>
+        public bool Ok { get { return State == "ok"; } }
+    }
+
+    /// <summary>
+    /// One server rule. Re is the glob compiled by LoadSignatures; null for "hash" rules.
+    /// </summary>
+    public sealed class Sig
+    {
+        public string Kind, Pattern, Action, Label;
+        public System.Text.RegularExpressions.Regex Re;
+    }
+
     internal static class Native
     {
         public delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
