@@ -451,7 +451,7 @@ namespace BradeZo
             {
                 var u = Updater.Query(Config.ServerUrl, Version, ua, 6000);
                 if (u == null) return false;
-                string exe = Process.GetCurrentProcess().MainModule.FileName;
+                string exe = Application.ExecutablePath;
                 if (!quiet) SetState(GuardState.Starting, "Actualizando AJ Guard a " + u.Version + "…");
                 var bytes = Updater.Download(Config.ServerUrl, u, ua, delegate(int pct) { if (!quiet) SetState(GuardState.Starting, "Descargando la actualización " + u.Version + " · " + pct + " %"); });
                 var staged = Updater.Stage(exe, bytes, u, Config.UpdateKey);
@@ -599,7 +599,7 @@ namespace BradeZo
                 .Select(n => string.Join(":", n.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")))).Where(m => m.Length == 17).Distinct().Take(10).ToArray();
 
             using (var sha = SHA256.Create())
-            using (var f = File.OpenRead(Process.GetCurrentProcess().MainModule.FileName))
+            using (var f = File.OpenRead(Application.ExecutablePath))
                 exeHash = Hex(sha.ComputeHash(f));
 
             try { SpecsInfo = Specs.Collect(); }

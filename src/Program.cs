@@ -27,7 +27,7 @@ namespace BradeZo
                 }
 
                 // Removes the .old and .new left by an update; failure must never block startup.
-                try { Updater.CleanupOld(Process.GetCurrentProcess().MainModule.FileName); } catch { }
+                try { Updater.CleanupOld(Application.ExecutablePath); } catch { }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new MainForm());
