@@ -42,7 +42,7 @@ namespace Stubs
             Log("guard server listening on " + baseUrl + ", data in " + dir);
         }
 
-        public void Stop() { listener.Stop(); }
+        public void Stop() { listener.Close(); }
 
         public int Online { get { lock (sessions) return sessions.Count; } }
 
