@@ -20,6 +20,7 @@ namespace Stubs
 
         readonly string dir, baseUrl;
         readonly HttpListener listener = new HttpListener();
+        readonly ManualResetEvent stopped = new ManualResetEvent(false);
         readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
         readonly Dictionary<string, string> accounts = new Dictionary<string, string>();   // account token -> user id
@@ -37,12 +38,13 @@ namespace Stubs
         public void Start()
         {
             listener.Start();
-            new Thread(() => { while (listener.IsListening) { try { var c = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Handle(c)); } catch { } } }) { IsBackground = true }.Start();
-            new Thread(() => { while (listener.IsListening) { Thread.Sleep(20000); Push(null, (byte)'\n'); } }) { IsBackground = true }.Start();
+            new Thread(() => { while (!stopped.WaitOne(0)) { try { var c = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Handle(c)); } catch { } } }) { IsBackground = true }.Start();
+            // Keeps the watch streams alive under the launcher's 45 s read timeout.
+            new Thread(() => { while (!stopped.WaitOne(20000)) Push(null, (byte)'\n'); }) { IsBackground = true }.Start();
             Log("guard server listening on " + baseUrl + ", data in " + dir);
         }
 
-        public void Stop() { listener.Close(); }
+        public void Stop() { stopped.Set(); listener.Close(); }
 
         public int Online { get { lock (sessions) return sessions.Count; } }
 

@@ -23,7 +23,7 @@ namespace BradeZo.Tests
                 {
                     Assert.True(Stand.WaitFor(() => guard.State == GuardState.Active, 30), "hello → Active");
                     Assert.Equal(3, guard.Rules);
-                    Assert.True(Stand.WaitFor(() => s.Server.Evidence.Count > 0, 30), "evidence posted");
+                    Assert.True(Stand.WaitFor(() => s.Server.Evidence.Count > 0 && s.Server.Findings.Count > 0, 30), "finding and evidence posted");
                     var ev = s.Server.Evidence[0];
                     Assert.Equal("ajcheat*.exe", ev["pattern"]);
                     Assert.NotEmpty((object[])ev["shots"]);
