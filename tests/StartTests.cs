@@ -38,7 +38,7 @@ namespace BradeZo.Tests
                 var form = new MainForm();
                 form.Show();
                 var state = form.Controls.Find("state", true).Single();
-                var connect = form.Controls.Find("state", true).Single().Parent.Controls.OfType<Button>().First(b => b.Text == "Conectar al servidor");
+                var connect = state.Parent.Controls.OfType<Button>().First(b => b.Text == "Conectar al servidor");
                 Assert.True(Stand.WaitFor(() => { Application.DoEvents(); return state.Text == "Protegido"; }, 30), "Active shown");
                 // The stand-in requires an account that is not linked yet.
                 Assert.False(connect.Enabled);
