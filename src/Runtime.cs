@@ -206,7 +206,8 @@ namespace BradeZo
                 // whatever the result.
                 data.dwStateAction = 2;          // cerrar
                 WinVerifyTrust(new IntPtr(-1), ref action, ref data);
-                return r == 0;
+                // A file with no embedded signature may still be signed through a catalog.
+                return r == 0 || VerifyCatalog(path, "SHA256") || VerifyCatalog(path, "SHA1");
             }
             catch { return false; }
             finally
@@ -215,6 +216,61 @@ namespace BradeZo
                 // before the block itself is freed.
                 Marshal.DestroyStructure(fileInfo, typeof(WINTRUST_FILE_INFO));
                 Marshal.FreeHGlobal(fileInfo);
+            }
+        }
+
+        /// <summary>Firma por catálogo: busca el catálogo del sistema que lista el hash del archivo
+        /// y lo comprueba con WinVerifyTrust.</summary>
+        static bool VerifyCatalog(string path, string hashAlg)
+        {
+            Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            IntPtr admin = IntPtr.Zero, cat = IntPtr.Zero, catInfo = IntPtr.Zero, hashBuf = IntPtr.Zero;
+            try
+            {
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    if (!CryptCATAdminAcquireContext2(out admin, IntPtr.Zero, hashAlg, IntPtr.Zero, 0)) return false;
+                    uint size = 0;
+                    CryptCATAdminCalcHashFromFileHandle2(admin, fs.SafeFileHandle.DangerousGetHandle(), ref size, null, 0);
+                    byte[] hash = new byte[size];
+                    if (size == 0 || !CryptCATAdminCalcHashFromFileHandle2(admin, fs.SafeFileHandle.DangerousGetHandle(), ref size, hash, 0)) return false;
+                    cat = CryptCATAdminEnumCatalogFromHash(admin, hash, size, 0, IntPtr.Zero);
+                    CATALOG_INFO ci = new CATALOG_INFO();
+                    ci.cbStruct = (uint)Marshal.SizeOf(typeof(CATALOG_INFO));
+                    if (cat == IntPtr.Zero || !CryptCATCatalogInfoFromContext(cat, ref ci, 0)) return false;
+                    hashBuf = Marshal.AllocHGlobal(hash.Length);
+                    Marshal.Copy(hash, 0, hashBuf, hash.Length);
+                    WINTRUST_CATALOG_INFO wc = new WINTRUST_CATALOG_INFO();
+                    wc.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_CATALOG_INFO));
+                    wc.pcwszCatalogFilePath = ci.wszCatalogFile;
+                    // The catalog lists its members under the hash in upper-case hex.
+                    wc.pcwszMemberTag = BitConverter.ToString(hash).Replace("-", "");
+                    wc.pcwszMemberFilePath = path;
+                    wc.pbCalculatedFileHash = hashBuf;
+                    wc.cbCalculatedFileHash = size;
+                    wc.hCatAdmin = admin;
+                    catInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_CATALOG_INFO)));
+                    Marshal.StructureToPtr(wc, catInfo, false);
+                    WINTRUST_DATA data = new WINTRUST_DATA();
+                    data.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+                    data.dwUIChoice = 2;             // WTD_UI_NONE
+                    data.dwUnionChoice = 2;          // WTD_CHOICE_CATALOG
+                    data.pFile = catInfo;
+                    data.dwStateAction = 1;
+                    data.dwProvFlags = 0x00001000;
+                    int r = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+                    data.dwStateAction = 2;
+                    WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+                    return r == 0;
+                }
+            }
+            catch { return false; }
+            finally
+            {
+                if (catInfo != IntPtr.Zero) { Marshal.DestroyStructure(catInfo, typeof(WINTRUST_CATALOG_INFO)); Marshal.FreeHGlobal(catInfo); }
+                if (hashBuf != IntPtr.Zero) Marshal.FreeHGlobal(hashBuf);
+                if (cat != IntPtr.Zero) CryptCATAdminReleaseCatalogContext(admin, cat, 0);
+                if (admin != IntPtr.Zero) CryptCATAdminReleaseContext(admin, 0);
             }
         }
 
@@ -506,10 +562,33 @@ namespace BradeZo
             public IntPtr pSignatureSettings;
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct CATALOG_INFO
+        {
+            public uint cbStruct;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string wszCatalogFile;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct WINTRUST_CATALOG_INFO
+        {
+            public uint cbStruct, dwCatalogVersion;
+            [MarshalAs(UnmanagedType.LPWStr)] public string pcwszCatalogFilePath, pcwszMemberTag, pcwszMemberFilePath;
+            public IntPtr hMemberFile, pbCalculatedFileHash;
+            public uint cbCalculatedFileHash;
+            public IntPtr pcCatalogContext, hCatAdmin;
+        }
+
         [DllImport("ntdll.dll")] static extern int NtQuerySystemInformation(int cls, IntPtr buf, int len, out int ret);
         // wintrust: prueba activa de firma (Authenticode y catálogos).
         [DllImport("wintrust.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
         static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WINTRUST_DATA data);
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool CryptCATAdminAcquireContext2(out IntPtr admin, IntPtr subsystem, string hashAlg, IntPtr policy, uint flags);
+        [DllImport("wintrust.dll", SetLastError = true)] static extern bool CryptCATAdminCalcHashFromFileHandle2(IntPtr admin, IntPtr file, ref uint size, byte[] hash, uint flags);
+        [DllImport("wintrust.dll")] static extern IntPtr CryptCATAdminEnumCatalogFromHash(IntPtr admin, byte[] hash, uint size, uint flags, IntPtr prev);
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)] static extern bool CryptCATCatalogInfoFromContext(IntPtr catInfo, ref CATALOG_INFO info, uint flags);
+        [DllImport("wintrust.dll")] static extern bool CryptCATAdminReleaseCatalogContext(IntPtr admin, IntPtr catInfo, uint flags);
+        [DllImport("wintrust.dll")] static extern bool CryptCATAdminReleaseContext(IntPtr admin, uint flags);
 
         [DllImport("kernel32.dll", SetLastError = true)] static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
         [DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr h);
