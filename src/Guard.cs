@@ -237,7 +237,11 @@ namespace BradeZo
                     lastOk = DateTime.UtcNow.AddSeconds(heartbeatSec - 1);
                     Dictionary<string, object>[] batch;
                     lock (gate) { batch = findings.ToArray(); findings.Clear(); }
-                    var r = Post("/api/launcher/beat", new Dictionary<string, object> { { "token", token }, { "findings", batch } }, 8000);
+                    Dictionary<string, object> r;
+                    // A post that throws puts the batch back in front too, so a later beat still
+                    // sends it.
+                    try { r = Post("/api/launcher/beat", new Dictionary<string, object> { { "token", token }, { "findings", batch } }, 8000); }
+                    catch { lock (gate) findings.InsertRange(0, batch); throw; }
                     if (!(r.ContainsKey("ok") && (bool)r["ok"]))
                     {
                         // The batch goes back in front of anything queued meanwhile, so order is

@@ -69,22 +69,31 @@ namespace BradeZo.Tests
         }
 
         [Fact]
-        public void LostSessionSaysHelloAgainAndAnUnreachableServerShowsReconnecting()
+        public void LostSessionSaysHelloAgainAndAnUnreachableServerShowsReconnectingAndKeepsFindings()
         {
             var guard = new Guard();
             try
             {
-                using (var s = new Stand())
+                using (var s = new Stand(Stand.Rule("process", "lost*", "flag")))
                 {
                     guard.Start();
                     Assert.True(Stand.WaitFor(() => guard.State == GuardState.Active, 30));
+                    s.Server.Stop();
+                    // A finding made while the server is away, from a process that ends before it is back.
+                    var p = s.Spawn("lost_test");
+                    Assert.True(Stand.WaitFor(() => guard.Alerts == 1, 30), "finding queued");
+                    // Two failed beats in a row show Reconnecting.
+                    Assert.True(Stand.WaitFor(() => guard.State == GuardState.Reconnecting, 30), "reconnecting");
+                    p.Kill();
                 }
-                // Two failed beats in a row show Reconnecting.
-                Assert.True(Stand.WaitFor(() => guard.State == GuardState.Reconnecting, 30), "reconnecting");
-                using (var s = new Stand())
+                using (var s = new Stand(Stand.Rule("process", "lost*", "flag")))
                 {
                     // The new server knows no token: its "session" answer makes the guard say hello again.
                     Assert.True(Stand.WaitFor(() => s.Server.Online == 1 && guard.State == GuardState.Active, 30), "new session");
+                    // The findings of the failed beats are sent once the server is back.
+                    Assert.True(Stand.WaitFor(() => s.Server.Findings.Count == 1, 20), "queued finding sent");
+                    // The beat goes on to declare the identities to the new session.
+                    Assert.True(Stand.WaitFor(() => s.Server.Identities.Count == 1, 10), "identities");
                 }
             }
             finally { guard.Stop(); }
