@@ -138,10 +138,10 @@ namespace BradeZo
                         while (running && (n = st.Read(buf, 0, buf.Length)) > 0)
                             for (int i = 0; i < n; i++)
                             {
-                                // A 'B' byte asks for an immediate heartbeat and skips the rest of
-                                // this chunk; an 'A' byte also flags an account poll for the
-                                // heartbeat thread to run.
-                                if (buf[i] == (byte)'B') { beatNow.Set(); break; }
+                                // A 'B' byte asks for an immediate heartbeat; an 'A' byte also
+                                // flags an account poll for the heartbeat thread to run. Every byte
+                                // of the chunk is read, so an 'A' after a 'B' still counts.
+                                if (buf[i] == (byte)'B') { beatNow.Set(); continue; }
                                 if (buf[i] == (byte)'A') { pollAccount = true; beatNow.Set(); }
                             }
                     }
