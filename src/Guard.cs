@@ -20,8 +20,6 @@ namespace BradeZo
     public sealed class Guard
     {
         public const string Version = "1.6.0";
-        const string BaseUrl = "https://guard-server.example";
-        const string UpdateKey = "<RSAKeyValue><Modulus>x1ipFn0fQmN19cD6nUWm5jcyIYPBxR4MHU3UituoBcNJ34tTuy9HFPHmiUNzly0+jQ9++lRbpo49KRyup2CqAGIB8ZWQhlzacbIKcXsSzLvCQMq+uyArAh0aQW2co4sCHO/cz8fK+7EHw3hi+tXyH2aV6V9YKFwf2f7ZOI256AyAZdHbNOoLxJanzn6Mo0ATQuCab+A9DNsnjO0CpXD4j1RnEXZW4CCw1gADBtXDhnHiryAErirz+DAdZL5vuzTLk1cgFzrFAsBr7STfSh4vgRO0osJ+zeLEI4xv2m128E4IczXyzmecjNPf+iaxzepr+WKrX8XmzCBy8g8RaQ4W4XpMhjqMrko4LEyM1nydSC3H4JLdaLr61XXsf7zETNqrPWHKr02Clf8l0mGhWFXK/p4lrMdhAuK/4kZHyAMc84fHRNlSR4Mjc2/TpHOzxqwnTW74yc+thnBI2zOEZw735vojA9YRVflsQPqH9G+fN6mTbmcdhlfAkveUf+2APG9x</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         public event Action<GuardState, string> StateChanged;
         public event Action Updated;
         public GuardState State { get; private set; }
@@ -42,7 +40,7 @@ namespace BradeZo
         public int Watched { get { lock (procNames) return procNames.Count; } }
         public int Rules { get { return sigs.Count; } }
         public int Alerts { get { lock (gate) return reported.Count; } }
-        public readonly System.Collections.Generic.Dictionary<string, DateTime> LastScan = new System.Collections.Generic.Dictionary<string, DateTime>();
+        public readonly Dictionary<string, DateTime> LastScan = new Dictionary<string, DateTime>();
         volatile bool running = true;
         string lastText = "";
         DateTime loginUntil = DateTime.MinValue;
