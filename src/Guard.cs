@@ -786,7 +786,7 @@ namespace BradeZo
             var modSigs = Of("module").ToList();
             var metas = Of("meta").ToList();
             var hashes = Of("hash").ToList();
-            var drvWarn = Rule("gta-module");
+            var modRule = Rule("gta-module");
             var hdlRule = Rule("gta-handle");
             var mapRule = Rule("gta-manualmap");
             var ovlRule = Rule("overlay");
@@ -807,8 +807,8 @@ namespace BradeZo
                     foreach (var m in mods)
                     {
                         if (m == self) continue;
-                        var full = Path.GetFileName(m).ToLowerInvariant();
-                        foreach (var s in modSigs) if (s.Re.IsMatch(full)) Report(s, m, null);
+                        var name = Path.GetFileName(m).ToLowerInvariant();
+                        foreach (var s in modSigs) if (s.Re.IsMatch(name)) Report(s, m, null);
                         var lower = m.ToLowerInvariant();
                         // Any module loaded from a temp or downloads folder is flagged whatever
                         // its name.
@@ -816,10 +816,10 @@ namespace BradeZo
                         if (Deep.IsSystemPath(m)) continue;
                         if (hashes.Count > 0) { var h = FileHash(m); foreach (var s in hashes) if (h == s.Pattern) Report(s, m, s.Label + " (DLL dentro de GTA)"); }
                         CheckMeta(metas, m, m + " (dentro de GTA)");
-                        if (drvWarn != null && !Deep.IsGamePath(m, gameDir))
+                        if (modRule != null && !Deep.IsGamePath(m, gameDir))
                         {
                             var facts = Deep.Facts(m);
-                            if (facts != null && !facts.Signed) Report(drvWarn, m, drvWarn.Label + ": " + Path.GetFileName(m));
+                            if (facts != null && !facts.Signed) Report(modRule, m, modRule.Label + ": " + Path.GetFileName(m));
                         }
                     }
                     if (hdlRule != null)

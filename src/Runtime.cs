@@ -315,7 +315,7 @@ namespace BradeZo
                 long count = p.ToInt64();
                 // Nuestro propio manipulador al juego da la dirección del objeto proceso y su
                 // índice de tipo; con ellos se reconocen los manipuladores ajenos al mismo proceso.
-                IntPtr keepObj = IntPtr.Zero; int fileType = -1;
+                IntPtr gameObject = IntPtr.Zero; int processType = -1;
                 for (long i = 0; i < count; i++)
                 {
                     // Each entry in the handle table is read as 40 bytes after a 16-byte header:
@@ -327,18 +327,18 @@ namespace BradeZo
                     // process are skipped.
                     if (owner.ToInt64() != self) { continue; }
                     if (Marshal.ReadIntPtr(e, 16) != target) { continue; }
-                    keepObj = Marshal.ReadIntPtr(e, 0); fileType = (ushort)Marshal.ReadInt16(e, 30);
+                    gameObject = Marshal.ReadIntPtr(e, 0); processType = (ushort)Marshal.ReadInt16(e, 30);
                     break;
                 }
                 // Without our own handle in the snapshot there is no type index to compare
                 // against, so the scan returns an empty list rather than guessing.
-                if (fileType < 0) { return new List<HandleHit>(); }
+                if (processType < 0) { return new List<HandleHit>(); }
                 for (long i = 0; i < count; i++)
                 {
                     IntPtr e = new IntPtr(buf.ToInt64() + 16 + i * 40);
                     // Comparing the type index first cheaply drops handles to files, keys and
                     // other objects before any access or owner test.
-                    if ((ushort)Marshal.ReadInt16(e, 30) != fileType) { continue; }
+                    if ((ushort)Marshal.ReadInt16(e, 30) != processType) { continue; }
                     uint access = (uint)Marshal.ReadInt32(e, 24);
                     // A handle counts only if it can write memory or create threads in the
                     // process; query-only or read-only handles are ignored.
@@ -351,7 +351,7 @@ namespace BradeZo
                     // When the object address is readable, matching it to our own handle's object
                     // is enough; otherwise the handle is duplicated into this process to ask which
                     // process it points to.
-                    if (keepObj != IntPtr.Zero) { same = Marshal.ReadIntPtr(e, 0) == keepObj; }
+                    if (gameObject != IntPtr.Zero) { same = Marshal.ReadIntPtr(e, 0) == gameObject; }
                     else { same = DuplicatePointsTo(owners, from, Marshal.ReadIntPtr(e, 16), targetPid); }
                     if (!same) { continue; }
                     HandleHit h;

@@ -90,14 +90,14 @@ namespace BradeZo
             var dlist = new List<Dictionary<string, object>>();
             foreach (var dk in Query("Win32_DiskDrive", "Model", "Size", "InterfaceType").Take(8))
             {
-                var model2 = Clean(dk["Model"]); if (model2.Length == 0) continue;
+                var diskModel = Clean(dk["Model"]); if (diskModel.Length == 0) continue;
                 // An unparsable size stays 0, reported as 0 GB.
                 double sz; double.TryParse(dk["Size"], NumberStyles.Any, CultureInfo.InvariantCulture, out sz);
-                var lm = model2.ToLowerInvariant();
+                var lm = diskModel.ToLowerInvariant();
                 // Name markers take precedence over the interface type, so a USB NVMe enclosure
                 // reports "NVMe".
                 string kind = lm.Contains("nvme") ? "NVMe" : (lm.Contains("ssd") ? "SSD" : (dk["InterfaceType"] == "USB" ? "USB" : ""));
-                dlist.Add(new Dictionary<string, object> { { "model", model2 }, { "gb", (int)Math.Round(sz / 1073741824.0) }, { "kind", kind } });
+                dlist.Add(new Dictionary<string, object> { { "model", diskModel }, { "gb", (int)Math.Round(sz / 1073741824.0) }, { "kind", kind } });
             }
             p["disks"] = dlist.ToArray();
             try { p["monitors"] = Screen.AllScreens.Take(8).Select(s => s.Bounds.Width + "x" + s.Bounds.Height).ToArray(); } catch { }
