@@ -311,8 +311,7 @@ namespace BradeZo
                 }
                 // The first pointer-sized field of the buffer holds the number of entries that
                 // follow.
-                IntPtr p = Marshal.ReadIntPtr(buf);
-                long count = p.ToInt64();
+                long count = Marshal.ReadIntPtr(buf).ToInt64();
                 // Nuestro propio manipulador al juego da la dirección del objeto proceso y su
                 // índice de tipo; con ellos se reconocen los manipuladores ajenos al mismo proceso.
                 IntPtr gameObject = IntPtr.Zero; int processType = -1;
@@ -581,7 +580,7 @@ namespace BradeZo
 
         [DllImport("ntdll.dll")] static extern int NtQuerySystemInformation(int cls, IntPtr buf, int len, out int ret);
         // wintrust: prueba activa de firma (Authenticode y catálogos).
-        [DllImport("wintrust.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
         static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WINTRUST_DATA data);
         [DllImport("wintrust.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool CryptCATAdminAcquireContext2(out IntPtr admin, IntPtr subsystem, string hashAlg, IntPtr policy, uint flags);
         [DllImport("wintrust.dll", SetLastError = true)] static extern bool CryptCATAdminCalcHashFromFileHandle2(IntPtr admin, IntPtr file, ref uint size, byte[] hash, uint flags);

@@ -101,33 +101,31 @@ namespace BradeZo
             }
             p["disks"] = dlist.ToArray();
             try { p["monitors"] = Screen.AllScreens.Take(8).Select(s => s.Bounds.Width + "x" + s.Bounds.Height).ToArray(); } catch { }
+            var os = Query("Win32_OperatingSystem", "Caption", "BuildNumber", "InstallDate").FirstOrDefault();
+            if (os != null)
             {
-                var os = Query("Win32_OperatingSystem", "Caption", "BuildNumber", "InstallDate").FirstOrDefault();
-                if (os != null)
-                {
-                    p["os"] = Clean(os["Caption"]); p["build"] = os["BuildNumber"];
-                    // Fecha de instalación del SO en milisegundos Unix
-                    try { p["installed"] = (long)(ManagementDateTimeConverter.ToDateTime(os["InstallDate"]).ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds; } catch { }
-                }
-                try { p["locale"] = CultureInfo.CurrentUICulture.Name; } catch { }
-                try { p["tz"] = TimeZoneInfo.Local.Id; } catch { }
-                // Milliseconds to whole minutes, e.g. 7,260,000 ms gives 121.
-                try { p["uptimeMin"] = (long)(GetTickCount64() / 60000UL); } catch { }
-                var vh = VmHint(maker, model, board, gpu);
-                // "vm" is always present; "vmHint" only when a marker matched.
-                p["vm"] = vh.Length > 0;
-                if (vh.Length > 0) p["vmHint"] = vh;
-                try
-                {
-                    p["lan"] = NetworkInterface.GetAllNetworkInterfaces()
-                        .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                        .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-                        .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
-                        .Select(a => a.Address.ToString()).Where(a => !a.StartsWith("169.254.")).Distinct().Take(4).ToArray();
-                }
-                catch { }
-                return p;
+                p["os"] = Clean(os["Caption"]); p["build"] = os["BuildNumber"];
+                // Fecha de instalación del SO en milisegundos Unix
+                try { p["installed"] = (long)(ManagementDateTimeConverter.ToDateTime(os["InstallDate"]).ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds; } catch { }
             }
+            try { p["locale"] = CultureInfo.CurrentUICulture.Name; } catch { }
+            try { p["tz"] = TimeZoneInfo.Local.Id; } catch { }
+            // Milliseconds to whole minutes, e.g. 7,260,000 ms gives 121.
+            try { p["uptimeMin"] = (long)(GetTickCount64() / 60000UL); } catch { }
+            var vh = VmHint(maker, model, board, gpu);
+            // "vm" is always present; "vmHint" only when a marker matched.
+            p["vm"] = vh.Length > 0;
+            if (vh.Length > 0) p["vmHint"] = vh;
+            try
+            {
+                p["lan"] = NetworkInterface.GetAllNetworkInterfaces()
+                    .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                    .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                    .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
+                    .Select(a => a.Address.ToString()).Where(a => !a.StartsWith("169.254.")).Distinct().Take(4).ToArray();
+            }
+            catch { }
+            return p;
         }
     }
 }
