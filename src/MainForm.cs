@@ -13,12 +13,12 @@ namespace BradeZo
     /// </summary>
     public sealed class MainForm : Form
     {
-        static readonly Color Back = Color.FromArgb(24, 26, 32), Panel2 = Color.FromArgb(34, 37, 46), Fore = Color.FromArgb(230, 232, 238), Muted = Color.FromArgb(150, 155, 170);
+        static readonly Color Back = Color.FromArgb(24, 26, 32), PanelBack = Color.FromArgb(34, 37, 46), Fore = Color.FromArgb(230, 232, 238), Muted = Color.FromArgb(150, 155, 170);
 
         readonly Guard guard = new Guard();
         readonly NotifyIcon tray;
         readonly Label state, message, server, counters, device, userName, role, authMessage, specs;
-        readonly PictureBox avatar = new PictureBox { Size = new Size(64, 64), Location = new Point(20, 20), SizeMode = PictureBoxSizeMode.Zoom, BackColor = Panel2 };
+        readonly PictureBox avatar = new PictureBox { Size = new Size(64, 64), Location = new Point(20, 20), SizeMode = PictureBoxSizeMode.Zoom, BackColor = PanelBack };
         readonly Button connect, login, recheck, logout, userChip;
         readonly Panel[] views;
         readonly Timer refresh = new Timer { Interval = 1000 };
@@ -37,43 +37,43 @@ namespace BradeZo
             Font = new Font(FontFamily.GenericSansSerif, 9f);
 
             // Title bar with the window's own minimise and close; dragging it moves the window.
-            var bar = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = Panel2 };
-            bar.Controls.Add(Text2("AJ Guard " + Guard.Version, 12, 9, true));
-            bar.Controls.Add(Make("×", Skin.Win, (s, e) => Close(), 684, 2, 34, 32));
-            bar.Controls.Add(Make("_", Skin.Win, (s, e) => WindowState = FormWindowState.Minimized, 648, 2, 34, 32));
+            var bar = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = PanelBack };
+            bar.Controls.Add(NewLabel("AJ Guard " + Guard.Version, 12, 9, true));
+            bar.Controls.Add(NewButton("×", Skin.Win, (s, e) => Close(), 684, 2, 34, 32));
+            bar.Controls.Add(NewButton("_", Skin.Win, (s, e) => WindowState = FormWindowState.Minimized, 648, 2, 34, 32));
             bar.MouseDown += (s, e) => drag = e.Location;
             bar.MouseMove += (s, e) => { if (e.Button == MouseButtons.Left) Location = new Point(Location.X + e.X - drag.X, Location.Y + e.Y - drag.Y); };
 
             var nav = new Panel { Location = new Point(0, 36), Size = new Size(720, 40), BackColor = Back };
             views = new[] { NewView(), NewView(), NewView() };
             string[] names = { "Estado", "Cuenta", "Equipo" };
-            for (int i = 0; i < names.Length; i++) { int v = i; nav.Controls.Add(Make(names[i], Skin.Nav, (s, e) => ShowView(v), 12 + i * 104, 4, 100, 32)); }
-            userChip = Make("Iniciar sesión", Skin.User, (s, e) => ShowView(1), 508, 4, 200, 32);
+            for (int i = 0; i < names.Length; i++) { int v = i; nav.Controls.Add(NewButton(names[i], Skin.Nav, (s, e) => ShowView(v), 12 + i * 104, 4, 100, 32)); }
+            userChip = NewButton("Iniciar sesión", Skin.User, (s, e) => ShowView(1), 508, 4, 200, 32);
             nav.Controls.Add(userChip);
 
             // Estado: the guard's state, the server and the scan counters.
             var home = views[0];
-            home.Controls.Add(state = Text2("", 20, 16, true)); state.Name = "state"; state.Font = new Font(Font.FontFamily, 16f, FontStyle.Bold);
-            home.Controls.Add(message = Text2("", 20, 52, false));
-            home.Controls.Add(server = Text2("", 20, 84, false));
-            home.Controls.Add(counters = Text2("", 20, 116, false));
-            home.Controls.Add(device = Text2("", 20, 236, false)); device.ForeColor = Muted;
-            home.Controls.Add(connect = Make("Conectar al servidor", Skin.Primary, (s, e) => Open(guard.Connect, "el juego"), 20, 290, 200, 40));
-            home.Controls.Add(Make("Discord", Skin.Discord, (s, e) => OpenDiscord(), 232, 290, 140, 40));
+            home.Controls.Add(state = NewLabel("", 20, 16, true)); state.Name = "state"; state.Font = new Font(Font.FontFamily, 16f, FontStyle.Bold);
+            home.Controls.Add(message = NewLabel("", 20, 52, false));
+            home.Controls.Add(server = NewLabel("", 20, 84, false));
+            home.Controls.Add(counters = NewLabel("", 20, 116, false));
+            home.Controls.Add(device = NewLabel("", 20, 236, false)); device.ForeColor = Muted;
+            home.Controls.Add(connect = NewButton("Conectar al servidor", Skin.Primary, (s, e) => Open(guard.Connect, "el juego"), 20, 290, 200, 40));
+            home.Controls.Add(NewButton("Discord", Skin.Discord, (s, e) => OpenDiscord(), 232, 290, 140, 40));
 
             // Cuenta: the linked account and its buttons.
             var acc = views[1];
             acc.Controls.Add(avatar);
-            acc.Controls.Add(userName = Text2("", 100, 24, true));
-            acc.Controls.Add(role = Text2("", 100, 50, false)); role.ForeColor = Muted;
-            acc.Controls.Add(authMessage = Text2("", 20, 100, false));
-            acc.Controls.Add(login = Make("Iniciar sesión con Discord", Skin.Discord, (s, e) => { var m = guard.BeginLogin(); if (m.Length > 0) MessageBox.Show(this, m, "AJ Guard"); }, 20, 150, 220, 40));
-            acc.Controls.Add(recheck = Make("Volver a comprobar", Skin.Ghost, (s, e) => guard.Recheck(), 252, 150, 170, 40));
-            acc.Controls.Add(logout = Make("Cerrar sesión", Skin.Danger, (s, e) => guard.Logout(), 434, 150, 150, 40));
-            acc.Controls.Add(Make("¿Sin cuenta? Únete a nuestro Discord", Skin.Link, (s, e) => OpenDiscord(), 20, 210, 280, 30));
+            acc.Controls.Add(userName = NewLabel("", 100, 24, true));
+            acc.Controls.Add(role = NewLabel("", 100, 50, false)); role.ForeColor = Muted;
+            acc.Controls.Add(authMessage = NewLabel("", 20, 100, false));
+            acc.Controls.Add(login = NewButton("Iniciar sesión con Discord", Skin.Discord, (s, e) => { var m = guard.BeginLogin(); if (m.Length > 0) MessageBox.Show(this, m, "AJ Guard"); }, 20, 150, 220, 40));
+            acc.Controls.Add(recheck = NewButton("Volver a comprobar", Skin.Ghost, (s, e) => guard.Recheck(), 252, 150, 170, 40));
+            acc.Controls.Add(logout = NewButton("Cerrar sesión", Skin.Danger, (s, e) => guard.Logout(), 434, 150, 150, 40));
+            acc.Controls.Add(NewButton("¿Sin cuenta? Únete a nuestro Discord", Skin.Link, (s, e) => OpenDiscord(), 20, 210, 280, 30));
 
             // Equipo: the PC's specs.
-            views[2].Controls.Add(specs = Text2("", 20, 16, false));
+            views[2].Controls.Add(specs = NewLabel("", 20, 16, false));
 
             Controls.AddRange(views);
             Controls.Add(nav);
@@ -99,12 +99,12 @@ namespace BradeZo
 
         void ShowView(int v) { for (int i = 0; i < views.Length; i++) views[i].Visible = i == v; }
 
-        static Label Text2(string text, int x, int y, bool bold)
+        static Label NewLabel(string text, int x, int y, bool bold)
         {
             return new Label { Text = text, Location = new Point(x, y), AutoSize = true, MaximumSize = new Size(680, 0), BackColor = Color.Transparent, Font = bold ? new Font(FontFamily.GenericSansSerif, 10f, FontStyle.Bold) : null };
         }
 
-        static Button Make(string text, Skin skin, EventHandler click, int x, int y, int w, int h)
+        static Button NewButton(string text, Skin skin, EventHandler click, int x, int y, int w, int h)
         {
             var b = new Button { Text = text, Location = new Point(x, y), Size = new Size(w, h), FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand, ForeColor = Color.White, TabStop = skin != Skin.Win };
             b.FlatAppearance.BorderSize = skin == Skin.Ghost ? 1 : 0;
@@ -115,8 +115,8 @@ namespace BradeZo
                 case Skin.Ghost: b.BackColor = Back; b.FlatAppearance.BorderColor = Muted; break;
                 case Skin.Danger: b.BackColor = Color.FromArgb(200, 55, 55); break;
                 case Skin.Nav: b.BackColor = Back; b.ForeColor = Fore; break;
-                case Skin.Win: b.BackColor = Panel2; b.ForeColor = Muted; break;
-                case Skin.User: b.BackColor = Panel2; b.TextAlign = ContentAlignment.MiddleRight; break;
+                case Skin.Win: b.BackColor = PanelBack; b.ForeColor = Muted; break;
+                case Skin.User: b.BackColor = PanelBack; b.TextAlign = ContentAlignment.MiddleRight; break;
                 case Skin.Link: b.BackColor = Back; b.ForeColor = Color.FromArgb(100, 160, 255); b.Font = new Font(FontFamily.GenericSansSerif, 9f, FontStyle.Underline); break;
             }
             b.Click += click;
